@@ -72,7 +72,7 @@ public sealed class MysticControlServer : IDisposable
                     if (!stop.IsCancellationRequested) Log.Error(e, "Mystic control request failed");
                 }
                 finally
-                { if (pipe.IsConnected) pipe.Disconnect(); }
+                { try { pipe.Disconnect(); } catch (InvalidOperationException) { } }
             }
         });
     }
